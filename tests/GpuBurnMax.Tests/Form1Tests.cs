@@ -33,6 +33,8 @@ public class Form1Tests
         Assert.Matches(measured, overlay.Label);
         Assert.StartsWith("GpuBurnMax - FPS:", overlay.Title);
 
+        // Under Xvfb no window manager gives the form keyboard focus, so the Esc key-down message
+        // (WM_KEYDOWN, 0x0100) goes straight to the form's window procedure.
         form.BeginInvoke(new Action(() =>
         {
             Message escape = Message.Create(form.Handle, 0x0100, (IntPtr)Keys.Escape, IntPtr.Zero);
