@@ -41,9 +41,8 @@ public struct SwapChainDescription1
 
 public readonly struct SampleDescription(uint count, uint quality)
 {
-    public uint Count { get; } = count;
-
-    public uint Quality { get; } = quality;
+    private readonly uint _count = count;
+    private readonly uint _quality = quality;
 }
 
 public enum Format

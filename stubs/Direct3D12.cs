@@ -155,9 +155,9 @@ public sealed class ID3D12DescriptorHeap : ComObject
 
 public sealed class ID3D12Resource : ComObject
 {
-    internal ID3D12Resource(ResourceDescription description) => Description = description;
+    private readonly ResourceDescription _description;
 
-    internal ResourceDescription Description { get; }
+    internal ID3D12Resource(ResourceDescription description) => _description = description;
 
     public void SetData<T>(T[] data, uint subresource)
     {
@@ -180,7 +180,7 @@ public readonly struct GpuDescriptorHandle
 
 public readonly struct CommandQueueDescription(CommandListType type)
 {
-    public CommandListType Type { get; } = type;
+    private readonly CommandListType _type = type;
 }
 
 public struct DescriptorHeapDescription
@@ -199,9 +199,9 @@ public readonly struct HeapProperties
 
 public readonly struct ResourceDescription
 {
-    private ResourceDescription(ulong width) => Width = width;
+    private readonly ulong _width;
 
-    public ulong Width { get; }
+    private ResourceDescription(ulong width) => _width = width;
 
     public static ResourceDescription Buffer(ulong sizeInBytes, ResourceFlags flags = ResourceFlags.None) => new(sizeInBytes);
 }

@@ -99,7 +99,7 @@ public struct BufferBinding
 
 public readonly struct BindingDescription(BufferBinding bufferBinding)
 {
-    public BufferBinding BufferBinding { get; } = bufferBinding;
+    private readonly BufferBinding _bufferBinding = bufferBinding;
 }
 
 public struct BufferTensorDescription
