@@ -183,28 +183,28 @@ internal sealed class DirectMLStressPass : IDisposable
             inputBData[i] = (Half)(0.25f + i % 131 / 131.0f);
         }
 
-        using ID3D12Resource inputAUploadData = _device.CreateCommittedResource(
+        using ID3D12Resource inputAUploadBuffer = _device.CreateCommittedResource(
             HeapProperties.UploadHeapProperties,
             HeapFlags.None,
             ResourceDescription.Buffer(tensorDescription.TotalTensorSizeInBytes),
             ResourceStates.GenericRead);
 
-        using ID3D12Resource inputBUploadData = _device.CreateCommittedResource(
+        using ID3D12Resource inputBUploadBuffer = _device.CreateCommittedResource(
             HeapProperties.UploadHeapProperties,
             HeapFlags.None,
             ResourceDescription.Buffer(tensorDescription.TotalTensorSizeInBytes),
             ResourceStates.GenericRead);
 
         // Copy the initial operands and transition them into DirectML UAV state.
-        inputAUploadData.SetData(inputAData, 0);
-        inputBUploadData.SetData(inputBData, 0);
+        inputAUploadBuffer.SetData(inputAData, 0);
+        inputBUploadBuffer.SetData(inputBData, 0);
 
         // The upload buffers are disposed when the constructor returns, so the copy must finish
         // before then. WaitForFenceSignal ensures that.
         _allocator.Reset();
         _commandList.Reset(_allocator);
-        _commandList.CopyResource(_inputA, inputAUploadData);
-        _commandList.CopyResource(_inputB, inputBUploadData);
+        _commandList.CopyResource(_inputA, inputAUploadBuffer);
+        _commandList.CopyResource(_inputB, inputBUploadBuffer);
         // uint.MaxValue transitions all subresources. DirectML binds the operands as
         // unordered-access buffers, which is why they leave CopyDest here.
         _commandList.ResourceBarrierTransition(
